@@ -35,21 +35,26 @@ namespace Microsoft.TeamFoundation.ProcessConfiguration.Client
     {
         internal TeamSettingsConfigurationService() { }
 
-        public IEnumerable<TeamConfiguration> GetTeamConfigurations(IEnumerable<Guid> teamIds) =>
-            teamIds.Select(id => new { id, team = Team(id) }).Select(t => new TeamConfiguration
+        public IEnumerable<TeamConfiguration> GetTeamConfigurations(IEnumerable<Guid> teamIds) => teamIds.Select(Configuration).ToList();
+
+        private static TeamConfiguration Configuration(Guid teamId)
+        {
+            var team = Team(teamId);
+            return new TeamConfiguration
             {
-                TeamId = t.id,
+                TeamId = teamId,
                 TeamSettings = new TeamSettings
                 {
-                    BacklogIterationPath = (string)t.team.Attribute("BacklogIteration"),
-                    IterationPaths = t.team.Elements("Iteration").Select(i => (string)i.Attribute("Path")).ToArray(),
-                    TeamFieldValues = t.team.Elements("TeamField").Select(f => new TeamFieldValue
+                    BacklogIterationPath = (string)team.Attribute("BacklogIteration"),
+                    IterationPaths = team.Elements("Iteration").Select(i => (string)i.Attribute("Path")).ToArray(),
+                    TeamFieldValues = team.Elements("TeamField").Select(f => new TeamFieldValue
                     {
                         Value = (string)f.Attribute("Value"),
                         IncludeChildren = (bool)f.Attribute("IncludeChildren")
                     }).ToArray()
                 }
-            }).ToList();
+            };
+        }
 
         public void SetTeamSettings(Guid teamId, TeamSettings settings)
         {

@@ -1,7 +1,6 @@
 // Stand-in for the TFS common structure service (Microsoft.TeamFoundation.Server), not a TFS client:
 // projects and classification nodes from the collection file, iteration dates stored there.
 using System;
-using System.Xml.Linq;
 using Microsoft.TeamFoundation.Client;
 
 namespace Microsoft.TeamFoundation.Server
@@ -49,7 +48,7 @@ namespace Microsoft.TeamFoundation.Server
 
         public void SetIterationDates(string nodeUri, DateTime? startDate, DateTime? finishDate)
         {
-            XElement node = TfsTeamProjectCollection.Find(TfsTeamProjectCollection.Data, "Node", nodeUri, "Uri");
+            var node = TfsTeamProjectCollection.Find(TfsTeamProjectCollection.Data, "Node", nodeUri, "Uri");
             node.SetAttributeValue("StartDate", startDate);
             node.SetAttributeValue("FinishDate", finishDate);
             TfsTeamProjectCollection.Store();

@@ -159,9 +159,11 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
         // A work item path leaves out the structure's segment: "Demo\Release 1" is node "Demo\Iteration\Release 1".
         private bool IsNode(string path, string structure)
         {
-            var project = (string)_type.Element.Parent.Attribute("Name");
-            return path != null && (path + "\\").StartsWith(project + "\\") && _type.Element.Parent.Descendants("Node")
-                .Any(n => (string)n.Attribute("Path") == path.Insert(project.Length, "\\" + structure));
+            var project = _type.Element.Parent;
+            var name = (string)project.Attribute("Name");
+            if (path == null || !(path + "\\").StartsWith(name + "\\")) return false;
+            var nodePath = path.Insert(name.Length, "\\" + structure);
+            return project.Descendants("Node").Any(n => (string)n.Attribute("Path") == nodePath);
         }
 
         // The first save gives the next free Id; every save stores the fields and links.
