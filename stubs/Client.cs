@@ -79,8 +79,10 @@ namespace Microsoft.TeamFoundation.Client
                 if (result == DialogResult.OK)
                 {
                     SelectedTeamProjectCollection = new TfsTeamProjectCollection();
-                    var project = TfsTeamProjectCollection.Find(TfsTeamProjectCollection.Data, "Project", (string)projects.SelectedItem);
-                    SelectedProjects = new[] { new ProjectInfo((string)project.Attribute("Uri"), (string)project.Attribute("Name")) };
+                    SelectedProjects = new[]
+                    {
+                        SelectedTeamProjectCollection.GetService<ICommonStructureService4>().GetProjectFromName((string)projects.SelectedItem)
+                    };
                 }
                 return result;
             }
