@@ -165,10 +165,10 @@ namespace SetupTfsDemo
                                     i.Element("Path").Value);
                                 iterationPaths.Add(fullIterationPath);
 
-                                // Search starts at index 2, so the first backslash found is the
-                                // one after the project name. Example: "Demo\Release 1\Sprint 1"
+                                // Search starts at the end of the project name, so the backslash
+                                // found is the one after it. Example: "Demo\Release 1\Sprint 1"
                                 // gives the position just before "\Release 1".
-                                var firstPos = fullIterationPath.IndexOf("\\", 2);
+                                var firstPos = fullIterationPath.IndexOf("\\", _selectedTeamProject.Name.Length);
 
                                 // The "\Iteration" segment is inserted after the project name to
                                 // form the structure node path. Example: "Demo\Release 1\Sprint 1"

@@ -113,6 +113,12 @@ public class ProgramTests
         Assert.Contains("Team 'Demo Team' already exists in team project 'Demo'", Run(dir));
         team = Assert.Single(Collection(dir).Descendants("Team"));
         Assert.Equal([@"Demo\Release 1\Sprint 1"], team.Elements("Iteration").Select(i => (string)i.Attribute("Path")));
+
+        // A project whose name is one character: "\Iteration" still goes right after the name.
+        dir = Folder(Dictionary(sprints: 1));
+        File.WriteAllText(Path.Combine(dir, "TfsCollection.xml"), File.ReadAllText(Path.Combine(dir, "TfsCollection.xml")).Replace("\"Demo", "\"D"));
+        Assert.Contains("Committing Team Settings", Run(dir));
+        Assert.Equal(@"D\Iteration\Release 1\Sprint 1", (string)Collection(dir).Descendants("Node").Single(n => n.Attribute("StartDate") != null).Attribute("Path"));
     }
 
     [Fact]
