@@ -128,14 +128,14 @@ namespace SetupTfsDemo
                             // The team is found by name right after CreateTeam. If creation failed
                             // and no team has that name, the result is null and the next line
                             // throws.
-                            TeamFoundationTeam ifoundationTeam =
+                            TeamFoundationTeam team =
                                 _tts.QueryTeams(_selectedTeamProject.Uri)
                                    .Where(t => t.Name == xElement.Element("Name").Value)
                                    .FirstOrDefault();
 
                             //get the team configuration
                             TeamConfiguration teamConfiguration =
-                                _teamConfig.GetTeamConfigurations(new[] { ifoundationTeam.Identity.TeamFoundationId })
+                                _teamConfig.GetTeamConfigurations(new[] { team.Identity.TeamFoundationId })
                                         .FirstOrDefault();
 
                             Console.WriteLine("{0}Evaluating Team Backlog Iteration Path",
@@ -408,7 +408,7 @@ namespace SetupTfsDemo
             var guid = Guid.NewGuid();
             string qGuid = string.Empty;
 
-            var ifoundationTeam = _tts.QueryTeams(_selectedTeamProject.Uri).FirstOrDefault(t => t.Name == teamName);
+            var team = _tts.QueryTeams(_selectedTeamProject.Uri).FirstOrDefault(t => t.Name == teamName);
 
             // If the dictionary somehow held the same name twice, the last match would win. A name
             // that is not found leaves qGuid empty, and the empty value is the signal for "not
@@ -428,7 +428,7 @@ namespace SetupTfsDemo
             // GUID. A new GUID is made on every call, so running again adds a second favorite for
             // the same query and never replaces the first.
             string key = string.Format("Microsoft.TeamFoundation.Framework.Server.IdentityFavorites..{0}.{1}.WorkItemTracking.Queries{2}",
-                        new Uri(_selectedTeamProject.Uri).Segments.LastOrDefault(), ifoundationTeam.Identity.TeamFoundationId, guid);
+                        new Uri(_selectedTeamProject.Uri).Segments.LastOrDefault(), team.Identity.TeamFoundationId, guid);
 
             // The braces are passed in as arguments because literal braces would clash with the
             // format placeholders. The value is a JSON object holding the query id, the favorite
@@ -439,8 +439,8 @@ namespace SetupTfsDemo
           
             // The property is only set on the local identity object. It reaches the server through
             // the next call.
-            ifoundationTeam.Identity.SetProperty(IdentityPropertyScope.Local, key, value);
-            _ids.UpdateExtendedProperties(ifoundationTeam.Identity);  
+            team.Identity.SetProperty(IdentityPropertyScope.Local, key, value);
+            _ids.UpdateExtendedProperties(team.Identity);  
 
 
             Console.WriteLine("{0}Added Query '{1}' as Favorite", Environment.NewLine, queryName);
@@ -455,12 +455,12 @@ namespace SetupTfsDemo
         {
             // Teams are looked up by name on every call, which is a server round trip for each
             // work item.
-            var ifoundationTeam = _tts.QueryTeams(_selectedTeamProject.Uri).Where(t => t.Name == teamName).FirstOrDefault();
+            var team = _tts.QueryTeams(_selectedTeamProject.Uri).Where(t => t.Name == teamName).FirstOrDefault();
 
             // Expanded membership includes members that come in through nested groups. Matching is
             // exact on the display name, so the setup file must use display names and not account
             // names.
-            foreach (TeamFoundationIdentity teamMember in ifoundationTeam.GetMembers(_tfs, MembershipQuery.Expanded).Where(t => t.DisplayName == assignedTo))
+            foreach (TeamFoundationIdentity teamMember in team.GetMembers(_tfs, MembershipQuery.Expanded).Where(t => t.DisplayName == assignedTo))
             {
                 return teamMember.DisplayName;   
             }
