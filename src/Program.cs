@@ -30,23 +30,23 @@ namespace SetupTfsDemo
         /// </summary>
         public static bool ConnectToTfs()
         {
-            bool flag = false;
+            bool projectSelected = false;
 
             // Single-project mode: the picker returns at most one project. If the dialog is
             // cancelled, SelectedProjects is empty and the method returns false.
-            var server = new TeamProjectPicker(TeamProjectPickerMode.SingleProject, false);
-            server.ShowDialog();
+            var picker = new TeamProjectPicker(TeamProjectPickerMode.SingleProject, false);
+            picker.ShowDialog();
 
-            _tfs = server.SelectedTeamProjectCollection;
+            _tfs = picker.SelectedTeamProjectCollection;
 
-            if (server.SelectedProjects.Any())
+            if (picker.SelectedProjects.Any())
             {
-                _selectedTeamProject = server.SelectedProjects[0];
-                flag = true;
+                _selectedTeamProject = picker.SelectedProjects[0];
+                projectSelected = true;
             }
 
 
-            return flag;
+            return projectSelected;
 
         }
 
