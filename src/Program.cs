@@ -69,7 +69,6 @@ namespace SetupTfsDemo
                         _wis = _tfs.GetService<WorkItemStore>();
 
                         //Services for team creation and settings
-                        var teamconfig = _tfs.GetService<TeamSettingsConfigurationService>();
                         var commonStruct = _tfs.GetService<ICommonStructureService4>();
                         _tts = _tfs.GetService<TfsTeamService>();
                         _teamConfig = _tfs.GetService<TeamSettingsConfigurationService>();
@@ -95,14 +94,14 @@ namespace SetupTfsDemo
 
                             #region Create Team
 
-                            var xElement = xDoc.Descendants("TeamSetting").FirstOrDefault();
+                            var teamSettingElement = xDoc.Descendants("TeamSetting").FirstOrDefault();
                             // The team tools are run through their command-line entry point, with
                             // arguments in its "/Name:value" form.
                             TfsTeams.Program.Main(new[]
                             {
                                 "CreateTeam",
-                                string.Format("/Team:{0}", xElement.Element("Name").Value),
-                                string.Format("/Description:{0}", xElement.Element("Description").Value),
+                                string.Format("/Team:{0}", teamSettingElement.Element("Name").Value),
+                                string.Format("/Description:{0}", teamSettingElement.Element("Description").Value),
                                     string.Format("/Collection:{0}", _tfs.Uri),
                                 string.Format("/teamproject:{0}", _selectedTeamProject.Name)
                             });
@@ -111,13 +110,13 @@ namespace SetupTfsDemo
                                 Environment.NewLine);
 
                             if (
-                                Convert.ToBoolean(xElement.Element("SetAsDefaultTeam").Value))
+                                Convert.ToBoolean(teamSettingElement.Element("SetAsDefaultTeam").Value))
                             {
 
                                 TfsTeams.Program.Main(new[]
                                 {
                                     "SetDefaultTeam",
-                                    string.Format("/Team:{0}", xElement.Element("Name").Value),
+                                    string.Format("/Team:{0}", teamSettingElement.Element("Name").Value),
                                         string.Format("/Collection:{0}", _tfs.Uri),
                                     string.Format("/teamproject:{0}", _selectedTeamProject.Name)
                                 });
@@ -130,7 +129,7 @@ namespace SetupTfsDemo
                             // throws.
                             TeamFoundationTeam team =
                                 _tts.QueryTeams(_selectedTeamProject.Uri)
-                                   .Where(t => t.Name == xElement.Element("Name").Value)
+                                   .Where(t => t.Name == teamSettingElement.Element("Name").Value)
                                    .FirstOrDefault();
 
                             //get the team configuration
@@ -147,7 +146,7 @@ namespace SetupTfsDemo
                             // The backlog iteration is relative to the project root. The project
                             // name is put in front of it.
                             teamSettings.BacklogIterationPath = string.Format("{0}\\{1}", _selectedTeamProject.Name,
-                                xElement.Element("BacklogIterationPath").Value);
+                                teamSettingElement.Element("BacklogIterationPath").Value);
 
                             Console.WriteLine("{0}Evaluating Iteration Path & Dates", Environment.NewLine);
                             
@@ -159,8 +158,7 @@ namespace SetupTfsDemo
                                 // Node paths for iterations sit under this segment, while team
                                 // iteration paths leave it out. So both forms are built from the
                                 // one "Path" element.
-                                const string cadenceId = @"\Iteration";
-                                var i1 = i;
+                                const string iterationSegment = @"\Iteration";
                                 string fullIterationPath = string.Format("{0}\\{1}", _selectedTeamProject.Name,
                                     i.Element("Path").Value);
                                 iterationPaths.Add(fullIterationPath);
@@ -174,12 +172,12 @@ namespace SetupTfsDemo
                                 // form the structure node path. Example: "Demo\Release 1\Sprint 1"
                                 // becomes "Demo\Iteration\Release 1\Sprint 1". The team settings
                                 // keep the path without it.
-                                string newIterationPath = fullIterationPath.Insert(firstPos, cadenceId);
+                                string newIterationPath = fullIterationPath.Insert(firstPos, iterationSegment);
 
                                 var node = commonStruct.GetNodeFromPath(newIterationPath);
 
-                                commonStruct.SetIterationDates(node.Uri, Convert.ToDateTime(i1.Element("StartDate").Value),
-                                    Convert.ToDateTime(i1.Element("FinishDate").Value));
+                                commonStruct.SetIterationDates(node.Uri, Convert.ToDateTime(i.Element("StartDate").Value),
+                                    Convert.ToDateTime(i.Element("FinishDate").Value));
                             }
                             // Replaces the team's iteration list with exactly the iterations in
                             // the file, in file order.
@@ -193,7 +191,7 @@ namespace SetupTfsDemo
 
                             Console.WriteLine("{0}Committing Team Settings", Environment.NewLine);
                             //save team settings
-                            teamconfig.SetTeamSettings(teamConfiguration.TeamId, teamSettings);
+                            _teamConfig.SetTeamSettings(teamConfiguration.TeamId, teamSettings);
                             #endregion
                         }
                         
