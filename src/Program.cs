@@ -282,8 +282,8 @@ namespace SetupTfsDemo
                         if (Convert.ToBoolean(workItems))
                         {
                             Console.WriteLine("{0}Adding WorkItems", Environment.NewLine);
-                            IEnumerable<XElement> excelWorkItems = xDoc.Descendants("WorkItem");
-                            foreach (var wItem in excelWorkItems)
+                            IEnumerable<XElement> workItemElements = xDoc.Descendants("WorkItem");
+                            foreach (var wItem in workItemElements)
                             {
                                 var pbi = wItem.Descendants("ProductBacklogItem").FirstOrDefault(); 
                                 IEnumerable<XElement> tasks = wItem.Descendants("Task");
