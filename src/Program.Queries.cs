@@ -12,8 +12,8 @@ namespace SetupTfsDemo
         {
             foreach (QueryItem item in folder)
             {
-                if (item is QueryFolder)
-                    GetQueryGuidList((QueryFolder)item);
+                if (item is QueryFolder subfolder)
+                    GetQueryGuidList(subfolder);
                 else
                     QueryAndGuid[item.Name] = item.Id.ToString();
             }
